@@ -78,9 +78,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
                         return resultReader.GetClosableNodesInSegment(elementIDs);
                 
                     case "OutageCloseableNodesCollection":
-                        // The outage closable node field reads the same data as the isolation one
-                        // in this bulk path, while GetValue uses the outage specific call.
-                        return resultReader.GetClosableNodesInSegment(elementIDs);
+                        return resultReader.GetClosableNodesInOutageSegment(elementIDs);
 
                     case "IsolationValvesCollection":
                         return resultReader.GetIsolationValvesInSegment(elementIDs);
@@ -268,9 +266,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
                 }
                 else
                 {
-                    // Keys in the double map are shifted by one, so id 7 is stored under key 8.
-                    // Keys in the object map are not shifted.
-                    idToObjectMap[elementIDs[i] + 1] = GetValue(elementIDs[i], scenarioID, fieldTypeName, timeStep);
+                    idToObjectMap[elementIDs[i]] = GetValue(elementIDs[i], scenarioID, fieldTypeName, timeStep);
                 }
             }
             return idToObjectMap;

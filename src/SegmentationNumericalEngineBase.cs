@@ -25,6 +25,11 @@ namespace Syrofen.Calculations.Segmentation.Domain
       {
       }
 
+      public SegmentationNumericalEngineBase()
+         : base()
+      {
+      }
+
       private void InitializeEngineOutputFileName(string outputFileName)
       {
          m_OutputFileName = outputFileName;
@@ -1099,9 +1104,9 @@ namespace Syrofen.Calculations.Segmentation.Domain
       }
 
       /// <summary>
-      /// Returns a 1-based position on the edge: one past the index of the last stored valve whose
+      /// Returns a 1-based position on the edge: one past the index of the first stored valve whose
       /// distance is greater than distanceFromStart. If no valve is further, it returns
-      /// NumberOfValves + 1. Example: distances 10, 40, 70 and a distance of 30 give 3; a distance
+      /// NumberOfValves + 1. Example: distances 10, 40, 70 and a distance of 30 give 2; a distance
       /// of 80 gives 4. It never returns -1, and valveID is not used.
       /// </summary>
       private int FindNextValveIndex( HmiIdahoEdgeData edge, int valveID, double distanceFromStart )
@@ -1114,6 +1119,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
             if (distanceFromStart < curDist)
             {
                toReturn = loop + 1;
+               break;
             }
          }
 
