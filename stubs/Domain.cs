@@ -255,6 +255,11 @@ namespace Syrofen.Domain
                 }
             }
             ids.Sort();
+            return ToCollection(ids);
+        }
+
+        private static HmIDCollection ToCollection(List<int> ids)
+        {
             HmIDCollection result = new HmIDCollection(ids.Count);
             foreach (int id in ids)
             {
@@ -408,21 +413,10 @@ namespace Syrofen.Domain
 
             public IHmIDDelayedCollection SelectElementIDs(SortContextCollection sortContext, FilterContextCollection filterContext)
             {
-                List<int> ids = new List<int>();
-                foreach (int id in ElementIDs())
-                {
-                    if (filterContext.Accepts(id))
-                    {
-                        ids.Add(id);
-                    }
-                }
+                List<int> ids = new List<int>(ElementIDs());
+                ids.RemoveAll(id => !filterContext.Accepts(id));
                 ids.Sort(sortContext.Compare);
-                HmIDCollection result = new HmIDCollection(ids.Count);
-                foreach (int id in ids)
-                {
-                    result.Add(id);
-                }
-                return result;
+                return ToCollection(ids);
             }
         }
 
