@@ -1,9 +1,9 @@
 // Stand-in for the host framework's network builders (Syrofen.NetworkBuilder and
 // Syrofen.NetworkBuilder.Water): they read the active elements of a data set and build the
 // network the segmentation trace walks. Each active pipe becomes an edge carrying the active
-// isolation valves on it (ascending by distance) and its check-valve flag; every other active
-// element but the isolation valves becomes a vertex, marked closable (node valves) or source
-// (tanks, reservoirs, gas sources). The water builder takes water pipes, the gas builder gas pipes.
+// isolation valves on it (ascending by distance from its start) and its check-valve flag; every
+// other active element but the isolation valves becomes a vertex, marked closable (node valves) or
+// source (tanks, reservoirs, gas sources). The water builder takes water pipes, the gas builder gas pipes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,10 +130,10 @@ namespace Syrofen.NetworkBuilder.Water
                 List<int> pipeValveIDs;
                 if (valveIDsByPipe.TryGetValue(pipeID, out pipeValveIDs))
                 {
-                    foreach (int valveID in pipeValveIDs.OrderBy(ValveDistance))
+                    foreach (int valveID in pipeValveIDs.OrderBy(id => ValveDistance(id, pipeID)))
                     {
                         edgeData.AddValveId(valveID);
-                        edgeData.AddValveDistance(ValveDistance(valveID));
+                        edgeData.AddValveDistance(ValveDistance(valveID, pipeID));
                     }
                 }
                 edgeData.IsDivisible = edgeData.NumberOfValves > 0;
@@ -144,9 +144,15 @@ namespace Syrofen.NetworkBuilder.Water
             return network;
         }
 
-        private double ValveDistance(int valveID)
+        /// <summary>The valve's distance from the pipe's start, on the pipe's scaled length.</summary>
+        private double ValveDistance(int valveID, int pipeID)
         {
-            return Convert.ToDouble(Value(valveID, "HMIGeometryReferenceNodeDistanceFromEndPoint"));
+            double distance = Convert.ToDouble(Value(valveID, "HMIGeometryReferenceNodeDistanceFromEndPoint"));
+            if (Value(valveID, "HMIGeometryReferenceNodeIsRefStartPoint") is true)
+            {
+                return distance;
+            }
+            return Convert.ToDouble(Value(pipeID, "HMIGeometryScaledLength")) - distance;
         }
     }
 

@@ -39,12 +39,15 @@ namespace Syrofen.Calculations.Segmentation.Tests
         [Fact]
         public void PartialPipeLengthIsScaledAndMeasuredFromTheStopEnd()
         {
-            // Valve 20 stored 5 from the stop end of a pipe whose scaled length is half its length.
+            // Valves 20 and 25 stored 5 and 40 from the stop end of a pipe whose scaled length is half
+            // its length, so 25 comes first from the start.
             TestRun run = TestModel.Water().Set(10, "HMIGeometryScaledLength", 50.0).Set(20, "HMIGeometryReferenceNodeDistanceFromEndPoint", 5.0)
-                .Set(20, "HMIGeometryReferenceNodeIsRefStartPoint", false).Run(JobTests.Water);
+                .Set(20, "HMIGeometryReferenceNodeIsRefStartPoint", false).Valve(25, 10, 40)
+                .Set(25, "HMIGeometryReferenceNodeIsRefStartPoint", false).Run(JobTests.Water);
 
-            Assert.Equal(new[] { "10 1-20 90 partial" }, run.Pipes(1));
-            Assert.Equal(new[] { "10 20-2 10 partial", "11 2-21 50 partial" }, run.Pipes(2));
+            Assert.Equal(new[] { "10 1-25 20 partial" }, run.Pipes(1));
+            Assert.Equal(new[] { "10 25-20 70 partial" }, run.Pipes(2));
+            Assert.Equal(new[] { "10 20-2 10 partial", "11 2-21 50 partial" }, run.Pipes(3));
         }
 
         [Fact]
