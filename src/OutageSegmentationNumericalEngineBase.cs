@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using Syrofen.Network;
 using Syrofen.Network.Segmentation;
@@ -5,6 +6,7 @@ using Syrofen.Domain;
 using Syrofen.NetworkBuilder;
 using Syrofen.NetworkBuilder.Water;
 using Syrofen.Calculations.Segmentation.ResultsReader;
+using Syrofen.Support.Library;
 using Syrofen.Support.Storage;
 using Syrofen.Support.Support;
 
@@ -43,8 +45,8 @@ namespace Syrofen.Calculations.Segmentation.Domain
 		}
 
 		/// <summary>
-		/// Returns false if any step throws; the record may then be only partly filled, and the
-		/// exception is discarded.
+		/// Returns false if the base save fails or any step throws; the record may then be only
+		/// partly filled, and the exception is traced.
 		/// </summary>
 		protected override bool SaveSegmentResults(HmiNetworkSegment segment, out SegmentationSegmentRecord segmentRecord, ref double lengthOfCurrentSegment)
 		{
@@ -52,7 +54,10 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
 			try
 			{
-				base.SaveSegmentResults(segment, out segmentRecord, ref lengthOfCurrentSegment);
+				if (!base.SaveSegmentResults(segment, out segmentRecord, ref lengthOfCurrentSegment))
+				{
+					return (false);
+				}
 				// The isolation segment ID is reset to zero after the base save, replacing
 				// whatever the base wrote.
 				segmentRecord.IsolationSegmentId = 0;
@@ -75,8 +80,9 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
 				SaveOutagePartialPipeResultsForSegment(segment, ref segmentRecord);
 			}
-			catch
+			catch (Exception ex)
 			{
+				TraceLibrary.WriteLine(HmTraceLevel.Error, this, "SaveSegmentResults", ex.ToString());
 				return (false);
 			}
 

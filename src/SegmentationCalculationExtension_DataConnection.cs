@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Syrofen.Calculations.Segmentation.ResultsReader;
 using Syrofen.Domain;
 using Syrofen.Domain.ModelingObjects;
@@ -184,8 +185,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
             {
                 int criticalityStudyId = elementIDs[i];
                 // The wildcard form gives "<project>_<dataset id>_*.<ext>", so every iteration
-                // matches every scenario of this dataset. The same file can therefore appear more
-                // than once in the result.
+                // matches every scenario of this dataset. Files already found are not added again.
                 string scenarioPathAndFileName = GetFileName(databasePathAndFileName, DomainDataSet.Id,
                                                            criticalityStudyId, ResultFileExtension,
                                                            true, GetConnectionType(DomainDataSet));
@@ -194,7 +194,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
                 string[] scenarioResultFiles = Directory.GetFiles(Path.GetDirectoryName(scenarioPathAndFileName),
                                                                 Path.GetFileName(scenarioPathAndFileName));
 
-                resultFiles = ArrayLibrary.Combine(resultFiles, scenarioResultFiles);
+                resultFiles = ArrayLibrary.Combine(resultFiles, scenarioResultFiles.Except(resultFiles).ToArray());
             }
 
             return resultFiles;

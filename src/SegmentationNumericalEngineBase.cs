@@ -289,6 +289,10 @@ namespace Syrofen.Calculations.Segmentation.Domain
          IDictionary<int, HmIDCollection> refNodeValveIDsMap = DictionaryLibrary.NewDictionary<int, HmIDCollection>(refPipeIDs.Values.Count);
          foreach (DictionaryEntry pair in refPipeIDs)
          {
+            if (pair.Value == null)
+            {
+               continue;
+            }
             if (!refNodeValveIDsMap.ContainsKey((int)pair.Value))
             {
                refNodeValveIDsMap.Add((int)pair.Value, new HmIDCollection());
@@ -321,7 +325,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
                HmiSegmentList segList = null;
                if (typeID == this.IsolationValveTypeId)
                {
-                  int refPointNodeValveID = (int)refPipeIDs[curValveID];
+                  int refPointNodeValveID = refPipeIDs[curValveID] == null ? 0 : (int)refPipeIDs[curValveID];
                   if (refPointNodeValveID == 0)
                   {
                      continue;
@@ -573,6 +577,10 @@ namespace Syrofen.Calculations.Segmentation.Domain
          IDictionary<int, HmIDCollection> refNodeValveIDsMap = DictionaryLibrary.NewDictionary<int, HmIDCollection>(refPipeIDs.Values.Count);
          foreach (DictionaryEntry pair in refPipeIDs)
          {
+            if (pair.Value == null)
+            {
+               continue;
+            }
             if (!refNodeValveIDsMap.ContainsKey((int)pair.Key))
             {
                refNodeValveIDsMap.Add((int)pair.Key, new HmIDCollection());
@@ -729,7 +737,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
 
             int percent = MathLibrary.ComputePercentage(iterPos, elementToSegsMap.Count);
-            args = new CalculationStepProgressEventArgs(curSegment, progressText, stop);
+            args = new CalculationStepProgressEventArgs(percent, progressText, stop);
             OnCalculationStepStarted(args);
             if (args.Cancel)
             {
@@ -761,8 +769,8 @@ namespace Syrofen.Calculations.Segmentation.Domain
       }
 
       /// <summary>
-      /// Any exception while filling the record is turned into a false return, which stops
-      /// SaveResults and suppresses the file. The isolation valve list joins the closable nodes
+      /// Any exception while filling the record is traced and turned into a false return, which
+      /// stops SaveResults and suppresses the file. The isolation valve list joins the closable nodes
       /// with the bounding isolation valves, so one valve can appear twice.
       /// </summary>
       protected virtual bool SaveSegmentResults(HmiNetworkSegment segment, out SegmentationSegmentRecord segmentRecord, ref double lengthOfCurrentSegment)
@@ -797,8 +805,9 @@ namespace Syrofen.Calculations.Segmentation.Domain
             segmentRecord.PipesWithCheckValvesInSegment = closablePipesInSegment;
             segmentRecord.NumberOfPipesWithCheckValvesInSegment = closablePipesInSegment.Count;
          }
-         catch
+         catch (Exception ex)
          {
+            TraceLibrary.WriteLine(HmTraceLevel.Error, this, "SaveSegmentResults", ex.ToString());
             return false;
          }
          return true;
