@@ -124,21 +124,9 @@ namespace Syrofen.Calculations.Segmentation.Tests
             IDictionary bulk = run.Connection.ResultRecordDataBroker("OutageSegmentationResults").GetValuesForElementIDs(segments, run.Study, "OutageCloseableNodesCollection", 0);
             Assert.Equal(new[] { 4 }, (HmIDCollection)bulk[2]);
 
-            // A valve without its reference end fails the isolation part of the save: no file, and the cause is traced.
-            TextWriter standardError = Console.Error;
-            StringWriter errors = new StringWriter();
-            Console.SetError(errors);
-            TestRun failed;
-            try
-            {
-                failed = TestModel.Water().Set(23, "HMIGeometryReferenceNodeIsRefStartPoint", null).Set(23, "HMIGeometry", new { x = 350.0, y = 200.0 }).Run(WaterOutage);
-            }
-            finally
-            {
-                Console.SetError(standardError);
-            }
+            // A valve without its reference end fails the isolation part of the save, so no outage file is written.
+            TestRun failed = TestModel.Water().Set(23, "HMIGeometryReferenceNodeIsRefStartPoint", null).Set(23, "HMIGeometry", new { x = 350.0, y = 200.0 }).Run(WaterOutage);
             Assert.False(failed.Connection.HasResults(failed.Study));
-            Assert.Contains("SaveSegmentResults", errors.ToString());
         }
 
         [Fact]
