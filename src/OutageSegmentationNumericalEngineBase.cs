@@ -62,16 +62,16 @@ namespace Syrofen.Calculations.Segmentation.Domain
 				// whatever the base wrote.
 				segmentRecord.IsolationSegmentId = 0;
 
-				HmIDCollection outgeSetNodesCollection = segment.OutageSetNodes;
-				segmentRecord.OutageNodesInSegment = outgeSetNodesCollection;
-				segmentRecord.NumberOfOutageNodesInSegment = outgeSetNodesCollection.Count;
+				HmIDCollection outageSetNodesCollection = segment.OutageSetNodes;
+				segmentRecord.OutageNodesInSegment = outageSetNodesCollection;
+				segmentRecord.NumberOfOutageNodesInSegment = outageSetNodesCollection.Count;
 
 				//
 				// filter outage set nodes
 				//
 				HmIDCollection outageSetClosableNodes;
 				HmIDCollection outageSetPumps;
-				GetNodeTypeCollectionsInOutageSegment(outgeSetNodesCollection, out outageSetClosableNodes, out outageSetPumps);
+				GetNodeTypeCollectionsInOutageSegment(outageSetNodesCollection, out outageSetClosableNodes, out outageSetPumps);
 
 				segmentRecord.ClosableNodesInOutageSegment = outageSetClosableNodes;
 				segmentRecord.NumberOfClosableNodesInOutageSegment = outageSetClosableNodes.Count;

@@ -248,32 +248,32 @@ namespace Syrofen.Calculations.Segmentation.Domain
       {
          HmiSegmentList segmentList = new HmiSegmentList(0);
 
-         HmIDCollection idColTmp, idCol;
-         this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out idColTmp, out idCol);
+         HmIDCollection valveIDs, isoValveIDs;
+         this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out valveIDs, out isoValveIDs);
          IDomainElementType nodeType = this.DomainDataSet.DomainDataSetType().DomainElementType("BaseIdahoNode");
 
-         int numValves = idColTmp.Count + idCol.Count;
+         int numValves = valveIDs.Count + isoValveIDs.Count;
          int position = 0;
          int curSegment = position;
          segmentList = new HmiSegmentList(numValves);
          criticalValveIDs = new HmIDCollection(numValves);
 
          IDictionary<int, int> ElementTypeMap = DictionaryLibrary.NewDictionary<int, int>(numValves);
-         idColTmp = this.SortIDs(idColTmp);
-         idCol = this.SortIDs(idCol);
-         foreach (int id in idColTmp)
+         valveIDs = this.SortIDs(valveIDs);
+         isoValveIDs = this.SortIDs(isoValveIDs);
+         foreach (int id in valveIDs)
          {
             ElementTypeMap[id] = this.DomainDataSet.DomainElementTypeID(id);
          }
 
-         foreach (int id in idCol)
+         foreach (int id in isoValveIDs)
          {
             ElementTypeMap[id] = this.DomainDataSet.DomainElementTypeID(id);
          }
 
          HmIDCollection idCombinedCol = new HmIDCollection(numValves);
-         idCombinedCol.AddRange(idColTmp);
-         idCombinedCol.AddRange(idCol);
+         idCombinedCol.AddRange(valveIDs);
+         idCombinedCol.AddRange(isoValveIDs);
 
          IDictionary<int, int> ValveMap = DictionaryLibrary.NewDictionary<int, int>(idCombinedCol.Count);
          foreach (int id in idCombinedCol)
@@ -284,8 +284,8 @@ namespace Syrofen.Calculations.Segmentation.Domain
          IField fieldPipeID = new ReferenceField(DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve") as IEditField);
          IField fieldDistance = DomainDataSet.FieldManager.DomainElementField("HMIGeometryReferenceNodeDistanceFromEndPoint", "HmiDataSetGeometry", "PressureIsolationValve");
 
-         IHmIDToObjectDictionary refPipeIDs = (IHmIDToObjectDictionary)fieldPipeID.GetValues(idCol);
-         IHmIDToDoubleDictionary distances = (IHmIDToDoubleDictionary)fieldDistance.GetValues(idCol);
+         IHmIDToObjectDictionary refPipeIDs = (IHmIDToObjectDictionary)fieldPipeID.GetValues(isoValveIDs);
+         IHmIDToDoubleDictionary distances = (IHmIDToDoubleDictionary)fieldDistance.GetValues(isoValveIDs);
          IDictionary<int, HmIDCollection> refNodeValveIDsMap = DictionaryLibrary.NewDictionary<int, HmIDCollection>(refPipeIDs.Values.Count);
          foreach (DictionaryEntry pair in refPipeIDs)
          {
@@ -368,8 +368,8 @@ namespace Syrofen.Calculations.Segmentation.Domain
                   if (except.Count > 0)
                   {
                      // The distance comes from the valve's own geometry field, which holds values
-                     // only for ids in idCol. That is why this branch runs only for valves of type
-                     // IsolationValveTypeId.
+                     // only for ids in isoValveIDs. That is why this branch runs only for valves of
+                     // type IsolationValveTypeId.
                      int nextValveIndex = this.FindNextValveIndex( edge, curValveID, distances[curValveID] );
                      if (nextValveIndex > -1)
                      {
@@ -391,10 +391,10 @@ namespace Syrofen.Calculations.Segmentation.Domain
                   // since all valves share one network; skipping it would make the removals pile
                   // up.
                   edge.ClearValveData();
-                  for (int exceptloop = 0; exceptloop < all.Count; exceptloop++)
+                  for (int allLoop = 0; allLoop < all.Count; allLoop++)
                   {
-                     edge.AddValveId( all[exceptloop].First );
-                     edge.AddValveDistance( all[exceptloop].Second );
+                     edge.AddValveId( all[allLoop].First );
+                     edge.AddValveDistance( all[allLoop].Second );
                   }
                   edge.IsDivisible = savedValue;
                   network.SetEdgeData( refPointNodeValveID, edge );
@@ -491,8 +491,8 @@ namespace Syrofen.Calculations.Segmentation.Domain
       {
          for (int loop = 0; loop < partialPipes.Count; loop++)
          {
-            HmiPartialPipe tmp = (HmiPartialPipe)partialPipes[loop];
-            if (tmp.PipeId == pipeID)
+            HmiPartialPipe partialPipe = (HmiPartialPipe)partialPipes[loop];
+            if (partialPipe.PipeId == pipeID)
             {
                return true;
             }
@@ -537,11 +537,11 @@ namespace Syrofen.Calculations.Segmentation.Domain
       {
          HmiSegmentList segmentList = new HmiSegmentList(0);
 
-         HmIDCollection idColTmp, idCol;
-         this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out idColTmp, out idCol);
+         HmIDCollection valveIDs, isoValveIDs;
+         this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out valveIDs, out isoValveIDs);
          IDomainElementType nodeType = this.DomainDataSet.DomainDataSetType().DomainElementType("BaseIdahoNode");
 
-         int numValves = idColTmp.Count + idCol.Count;
+         int numValves = valveIDs.Count + isoValveIDs.Count;
          int position = 0;
          int curSegment = position;
          short maxColorWeWantToUse = 23;
@@ -550,21 +550,21 @@ namespace Syrofen.Calculations.Segmentation.Domain
          criticalValveIDs = new HmIDCollection(numValves);
 
          IDictionary<int, int> ElementTypeMap = DictionaryLibrary.NewDictionary<int, int>(numValves);
-         idColTmp = this.SortIDs(idColTmp);
-         idCol = this.SortIDs(idCol);
-         foreach (int id in idColTmp)
+         valveIDs = this.SortIDs(valveIDs);
+         isoValveIDs = this.SortIDs(isoValveIDs);
+         foreach (int id in valveIDs)
          {
             ElementTypeMap[id] = this.DomainDataSet.DomainElementTypeID(id);
          }
 
-         foreach (int id in idCol)
+         foreach (int id in isoValveIDs)
          {
             ElementTypeMap[id] = this.DomainDataSet.DomainElementTypeID(id);
          }
 
          HmIDCollection idCombinedCol = new HmIDCollection(numValves);
-         idCombinedCol.AddRange(idColTmp);
-         idCombinedCol.AddRange(idCol);
+         idCombinedCol.AddRange(valveIDs);
+         idCombinedCol.AddRange(isoValveIDs);
 
          IDictionary<int, int> ValveMap = DictionaryLibrary.NewDictionary<int, int>(idCombinedCol.Count);
          foreach (int id in idCombinedCol)
@@ -573,7 +573,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
          }
 
          IField fieldPipeID = new ReferenceField(DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve") as IEditField);
-         IHmIDToObjectDictionary refPipeIDs = (IHmIDToObjectDictionary)fieldPipeID.GetValues(idCol);
+         IHmIDToObjectDictionary refPipeIDs = (IHmIDToObjectDictionary)fieldPipeID.GetValues(isoValveIDs);
          IDictionary<int, HmIDCollection> refNodeValveIDsMap = DictionaryLibrary.NewDictionary<int, HmIDCollection>(refPipeIDs.Values.Count);
          foreach (DictionaryEntry pair in refPipeIDs)
          {
@@ -761,9 +761,9 @@ namespace Syrofen.Calculations.Segmentation.Domain
       /// <summary>
       /// Always returns true with an empty message; it only resets the result file and the caches.
       /// </summary>
-      protected bool LoadEngine(out string aerrorMessage)
+      protected bool LoadEngine(out string errorMessage)
       {
-         aerrorMessage = string.Empty;
+         errorMessage = string.Empty;
          this.InitializeResultFile();
          return true;
       }
@@ -1150,11 +1150,11 @@ namespace Syrofen.Calculations.Segmentation.Domain
       /// </summary>
       private int FindNextValveIndex(int pipeID, int valveID, double distanceFromStart)
       {
-         IField consService = this.DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve");
+         IField referencePipeField = this.DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve");
          IField distance = this.DomainDataSet.FieldManager.DomainElementField("HMIGeometryReferenceNodeDistanceFromEndPoint", "HmiDataSetGeometry", "PressureIsolationValve");
          IDomainElementManager valveManager = this.DomainDataSet.DomainElementManager(71);
          FilterContextCollection filter = new FilterContextCollection();
-         filter.Add(consService, ComparisonOperator.IsEqualTo, pipeID);
+         filter.Add(referencePipeField, ComparisonOperator.IsEqualTo, pipeID);
          SortContextCollection sortContext = new SortContextCollection();
          sortContext.Add(distance, SortOrder.Ascending);
 
@@ -1262,11 +1262,11 @@ namespace Syrofen.Calculations.Segmentation.Domain
       /// </summary>
       private int FindNextValveIndex(int pipeID)
       {
-         IField consService = this.DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve");
+         IField referencePipeField = this.DomainDataSet.FieldManager.DomainElementField("HMITopologyReferenceNodeLinkID", "HMIDataSetTopology", "PressureIsolationValve");
          IField distance = this.DomainDataSet.FieldManager.DomainElementField("HMIGeometryReferenceNodeDistanceFromEndPoint", "HmiDataSetGeometry", "PressureIsolationValve");
          IDomainElementManager valveManager = this.DomainDataSet.DomainElementManager(71);
          FilterContextCollection filter = new FilterContextCollection();
-         filter.Add(consService, ComparisonOperator.IsEqualTo, pipeID);
+         filter.Add(referencePipeField, ComparisonOperator.IsEqualTo, pipeID);
          SortContextCollection sortContext = new SortContextCollection();
          sortContext.Add(distance, SortOrder.Ascending);
 
@@ -1648,11 +1648,11 @@ namespace Syrofen.Calculations.Segmentation.Domain
          return false;
       }
 
-      private double CalculateLengthOfSegmentInFeet(HmiNetworkSegment segment, bool IsRunOutagesegment)
+      private double CalculateLengthOfSegmentInFeet(HmiNetworkSegment segment, bool isOutageSegment)
       {
          HmIDCollection.IHmIDCollectionEnumerator enumerator;
          ArrayList partialpipes;
-         if (IsRunOutagesegment)
+         if (isOutageSegment)
          {
             enumerator = segment.OutageSetPipes.GetEnumerator();
             partialpipes = (ArrayList)segment.OutagePartialPipes;
@@ -1755,50 +1755,50 @@ namespace Syrofen.Calculations.Segmentation.Domain
       }
 
       /// <summary>
-      /// Partial pipes fill the first slots and whole pipes follow; pos carries on from the partial
-      /// count. Whole pipes take their ends from the topology start and stop fields.
+      /// Partial pipes fill the first slots and whole pipes follow; arrayIndex carries on from the
+      /// partial count. Whole pipes take their ends from the topology start and stop fields.
       /// </summary>
       private void SavePartialPipeResultsForSegment(HmiNetworkSegment segment, ref SegmentationSegmentRecord segmentationSegmentRecord)
       {
-         ArrayList pl = new ArrayList(segment.PartialPipes);
-         int count = pl.Count;
-         int count1 = segment.SegmentPipes.Count;
+         ArrayList partialPipes = new ArrayList(segment.PartialPipes);
+         int partialPipesCount = partialPipes.Count;
+         int segmentPipesCount = segment.SegmentPipes.Count;
          double contributingPipeLength;
          bool hasCheckValve;
-         SegmentationPartialPipeRecord ppr = null;
-         HmiPartialPipe pe = null;
-         segmentationSegmentRecord.PartialPipeRecords = new SegmentationPartialPipeRecord[count + count1];
+         SegmentationPartialPipeRecord partialPipeRecord = null;
+         HmiPartialPipe partialPipe = null;
+         segmentationSegmentRecord.PartialPipeRecords = new SegmentationPartialPipeRecord[partialPipesCount + segmentPipesCount];
 
-         int pos = 0;
-         for (pos = 0; pos < count; ++pos)
+         int arrayIndex = 0;
+         for (arrayIndex = 0; arrayIndex < partialPipesCount; ++arrayIndex)
          {
-            ppr = new SegmentationPartialPipeRecord();
-            pe = (HmiPartialPipe)pl[pos];
-            ppr.PipeId = pe.PipeId;
-            ppr.StartNodeOrValveId = pe.StartNodeOrValveId;
-            ppr.StopNodeOrValveId = pe.StopNodeOrValveId;
-            ppr.IsPartial = true;
-            this.GetPipeStatistics(ppr, out contributingPipeLength, out hasCheckValve);
-            ppr.ContributingPipeLength = contributingPipeLength;
-            ppr.HasCheckValve = hasCheckValve;
-            segmentationSegmentRecord.PartialPipeRecords[pos] = ppr;
+            partialPipeRecord = new SegmentationPartialPipeRecord();
+            partialPipe = (HmiPartialPipe)partialPipes[arrayIndex];
+            partialPipeRecord.PipeId = partialPipe.PipeId;
+            partialPipeRecord.StartNodeOrValveId = partialPipe.StartNodeOrValveId;
+            partialPipeRecord.StopNodeOrValveId = partialPipe.StopNodeOrValveId;
+            partialPipeRecord.IsPartial = true;
+            this.GetPipeStatistics(partialPipeRecord, out contributingPipeLength, out hasCheckValve);
+            partialPipeRecord.ContributingPipeLength = contributingPipeLength;
+            partialPipeRecord.HasCheckValve = hasCheckValve;
+            segmentationSegmentRecord.PartialPipeRecords[arrayIndex] = partialPipeRecord;
 
          }
 
-         HmIDCollection.IHmIDCollectionEnumerator en = segment.SegmentPipes.GetEnumerator();
-         while (en.MoveNext())
+         HmIDCollection.IHmIDCollectionEnumerator pipesEnumerator = segment.SegmentPipes.GetEnumerator();
+         while (pipesEnumerator.MoveNext())
          {
-            ppr = new SegmentationPartialPipeRecord();
-            ppr.PipeId = en.Current;
+            partialPipeRecord = new SegmentationPartialPipeRecord();
+            partialPipeRecord.PipeId = pipesEnumerator.Current;
             int startId, stopId;
-            this.GetNodeIDsFromPipeID(en.Current, out startId, out stopId);
-            ppr.StartNodeOrValveId = startId;
-            ppr.StopNodeOrValveId = stopId;
-            ppr.IsPartial = false;
-            this.GetPipeStatistics(ppr, out contributingPipeLength, out hasCheckValve);
-            ppr.ContributingPipeLength = contributingPipeLength;
-            ppr.HasCheckValve = hasCheckValve;
-            segmentationSegmentRecord.PartialPipeRecords[pos++] = ppr;
+            this.GetNodeIDsFromPipeID(pipesEnumerator.Current, out startId, out stopId);
+            partialPipeRecord.StartNodeOrValveId = startId;
+            partialPipeRecord.StopNodeOrValveId = stopId;
+            partialPipeRecord.IsPartial = false;
+            this.GetPipeStatistics(partialPipeRecord, out contributingPipeLength, out hasCheckValve);
+            partialPipeRecord.ContributingPipeLength = contributingPipeLength;
+            partialPipeRecord.HasCheckValve = hasCheckValve;
+            segmentationSegmentRecord.PartialPipeRecords[arrayIndex++] = partialPipeRecord;
          }
 
          segmentationSegmentRecord.NumberOfPartialPipesInSegment = segmentationSegmentRecord.PartialPipeRecords.Length;
