@@ -60,7 +60,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
         {
             // The study type argument is ignored. The network is built from the criticality study
             // group and study id only.
-            return ((PressureNetworkBuilderBase)(IdahoNetworkBuilder)networkBuilder).CreateSegmentationNetwork(GetCriticalityStudyGroupId(), criticalityStudyID, out networkInitializer);
+            return ((PressureNetworkBuilderBase)networkBuilder).CreateSegmentationNetwork(GetCriticalityStudyGroupId(), criticalityStudyID, out networkInitializer);
         }
 
         protected override HmIDCollection GetPipesWithCheckValvesCollectionInOutageSegment(HmIDCollection outageSetPipesCollection)
@@ -257,7 +257,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
         protected override Syrofen.Network.HmiNetwork CreateSegmentationNetwork(Syrofen.NetworkBuilder.NetworkBuilderBase networkBuilder, int criticalityStudyID, int studyType, out NetworkInitializerBase networkInitializer)
         {
             // The study type is not used when the network is built.
-            return ((PressureNetworkBuilderBase)(IdahoNetworkBuilder)networkBuilder).CreateSegmentationNetwork(GetCriticalityStudyGroupId(), criticalityStudyID, out networkInitializer);
+            return ((PressureNetworkBuilderBase)networkBuilder).CreateSegmentationNetwork(GetCriticalityStudyGroupId(), criticalityStudyID, out networkInitializer);
         }
 
         #region Private Accessors/Mutators Wrapper

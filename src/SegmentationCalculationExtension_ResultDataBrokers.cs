@@ -246,12 +246,10 @@ namespace Syrofen.Calculations.Segmentation.Domain
             // The field's data type decides the map type. Double fields use the specialised double
             // map.
             IFieldType fieldType = base.ResultDataConnection.DomainDataSet.DomainDataSetType().ResultRecordType(this.ResultRecordTypeName).FieldType(fieldTypeName);
-            bool isHmIDToDoubleMap = false;
 
             if (fieldType.FieldDataType() == FieldDataType.DoubleField)
             {
                 idToObjectMap = new HmIDToDoubleHashtable(elementIDs.Count);
-                isHmIDToDoubleMap = true;
             }
             else
             {
@@ -260,14 +258,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
             for (int i = 0; i < elementIDs.Count; i++)
             {
-                if (!isHmIDToDoubleMap)
-                {
-                    idToObjectMap[elementIDs[i]] = GetValue(elementIDs[i], scenarioID, fieldTypeName, timeStep);
-                }
-                else
-                {
-                    idToObjectMap[elementIDs[i]] = GetValue(elementIDs[i], scenarioID, fieldTypeName, timeStep);
-                }
+                idToObjectMap[elementIDs[i]] = GetValue(elementIDs[i], scenarioID, fieldTypeName, timeStep);
             }
             return idToObjectMap;
         }

@@ -250,7 +250,6 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
          HmIDCollection valveIDs, isoValveIDs;
          this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out valveIDs, out isoValveIDs);
-         IDomainElementType nodeType = this.DomainDataSet.DomainDataSetType().DomainElementType("BaseIdahoNode");
 
          int numValves = valveIDs.Count + isoValveIDs.Count;
          int position = 0;
@@ -303,11 +302,9 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
          short maxColorWeWantToUse = 23;
          short tempColor = 0;
-         tempColor = 0;
          string progressText = Support.Support.TextManager.Current["ProcessingSegmentsProgress"];
 
          bool stop = false;
-         int step = 0;
          foreach (int curValveID in idCombinedCol)
          {
             CalculationStepProgressEventArgs args = new CalculationStepProgressEventArgs( curSegment, progressText, stop );
@@ -462,8 +459,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
                   }
                }
 
-               step = MathLibrary.ComputePercentage( position, idCombinedCol.Count );
-               curSegment = step;
+               curSegment = MathLibrary.ComputePercentage( position, idCombinedCol.Count );
                args = new CalculationStepProgressEventArgs( curSegment, progressText, stop );
                OnCalculationStepStarted( args );
                if (args.Cancel)
@@ -539,7 +535,6 @@ namespace Syrofen.Calculations.Segmentation.Domain
 
          HmIDCollection valveIDs, isoValveIDs;
          this.GetValveIDs(this.GetCriticalityStudyGroupId(), this.CriticalityStudyId, out valveIDs, out isoValveIDs);
-         IDomainElementType nodeType = this.DomainDataSet.DomainDataSetType().DomainElementType("BaseIdahoNode");
 
          int numValves = valveIDs.Count + isoValveIDs.Count;
          int position = 0;
@@ -795,7 +790,7 @@ namespace Syrofen.Calculations.Segmentation.Domain
             segmentRecord.NumberOfClosableNodesInSegment = closableNodesInSegment.Count;
             segmentRecord.IsolationValvesInSegment = isolationValvesInSegment;
             segmentRecord.NumberOfIsolationValvesInSegment = isolationValvesInSegment.Count;
-            segmentRecord.ColorIdOfSegment = (int)segment.ColorIndex;
+            segmentRecord.ColorIdOfSegment = segment.ColorIndex;
             // The length in the main record excludes the outage set. The outage-set length is
             // stored separately.
             lengthOfCurrentSegment = segmentRecord.LengthOfSegment = this.CalculateLengthOfSegmentInFeet(segment, false);
